@@ -138,7 +138,7 @@ public class RoomsForm : Form {
                 var an = new TreeNode(string.IsNullOrEmpty(apt) ? "Без квартиры" : "Квартира №" + apt) { Tag = new[] { floor, apt } };
                 fn.Nodes.Add(an);
                 foreach (var r in all.Where(x => (x.Floor ?? "") == floor && (x.Apartment ?? "") == apt).OrderBy(x => Reports.NumKey(x.Number))) {
-                    string label = (r.Usage == RoomUsage.Общая_площадь ? "Комната №" : r.Usage.ToString().Replace('_', ' ') + " №") + r.Number;
+                    string label = (r.Usage == RoomUsage.Помещение ? "Комната №" : r.Usage.ToString().Replace('_', ' ') + " №") + r.Number;
                     an.Nodes.Add(new TreeNode(label) { Tag = r });
                 }
             }
@@ -257,7 +257,7 @@ public class RoomsForm : Form {
     void Renumber() {
         // Only rooms in the current grid view that count toward total area or are summer rooms get
         // renumbered, and numbering restarts at 1 in each floor and apartment pair.
-        var groups = shown.Where(r => r.Usage == RoomUsage.Общая_площадь || r.IsSummer)
+        var groups = shown.Where(r => r.Usage == RoomUsage.Помещение || r.IsSummer)
                           .GroupBy(r => (r.Floor ?? "") + "|" + (r.Apartment ?? ""));
         foreach (var g in groups) {
             int n = 1;

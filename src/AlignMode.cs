@@ -1,0 +1,5 @@
+namespace Inventory
+{
+    /// <summary>Способ выравнивания выделенных объектов.</summary>
+    public enum AlignMode { Left, CenterH, Right, Top, Middle, Bottom }
+}
