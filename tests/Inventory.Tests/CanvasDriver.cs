@@ -1,0 +1,32 @@
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Inventory.Tests
+{
+    /// <summary>Канва, которой тест щёлкает и нажимает клавиши так же, как пользователь.</summary>
+    class CanvasDriver : PlanCanvas
+    {
+        public bool Alt;
+        protected override bool GuidesSuspended { get { return Alt; } }
+
+        public CanvasDriver(PlanDocument d)
+        {
+            Size = new Size(1000, 700);
+            SetDocument(d);
+            FitAll();
+        }
+
+        MouseEventArgs At(PointF world, MouseButtons b = MouseButtons.Left, int clicks = 1)
+        {
+            PointF s = W2S(world);
+            return new MouseEventArgs(b, clicks, (int)System.Math.Round(s.X), (int)System.Math.Round(s.Y), 0);
+        }
+
+        public void Down(PointF p, MouseButtons b = MouseButtons.Left, int clicks = 1) { OnMouseDown(At(p, b, clicks)); }
+        public void MoveTo(PointF p) { OnMouseMove(At(p, MouseButtons.None)); }
+        public void Up(PointF p) { OnMouseUp(At(p)); }
+        public void Click(PointF p) { MoveTo(p); Down(p); Up(p); }
+        public void DragFrom(PointF a, PointF b) { MoveTo(a); Down(a); MoveTo(b); Up(b); }
+        public void Key(Keys k) { OnKeyDown(new KeyEventArgs(k)); }
+    }
+}
