@@ -46,6 +46,9 @@ namespace Inventory
             };
             B("Купить полную версию", "buy", delegate { Demo.OpenBuyPage(); });
             B("Печать и экспорт в Word/Excel — в полной версии", "help", delegate { Demo.ShowBuy(this, "Печать и экспорт отчётов"); });
+            B("Сохранить HTML", "save", delegate { SaveAs("Страница HTML (*.html)|*.html", ".html"); });
+            B("В Word", "doc", delegate { SaveAs("Документ Word (*.doc)|*.doc", ".doc"); });
+            B("В Excel", "xls", delegate { SaveAs("Книга Excel (*.xls)|*.xls", ".xls"); });
             web.IsWebBrowserContextMenuEnabled = false;
             web.WebBrowserShortcutsEnabled = false;
             // The watermark is inserted only where the exact lowercase "</body>" appears; HTML

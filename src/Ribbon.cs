@@ -27,7 +27,7 @@ namespace Inventory
         {
             Dock = DockStyle.Top; Height = 124; BackColor = Theme.RibbonBg;
             tabs = new ToolStrip { Dock = DockStyle.Top, GripStyle = ToolStripGripStyle.Hidden, Renderer = new FlatRenderer(),
-                Padding = new Padding(4, 2, 0, 0), BackColor = Theme.Panel };
+                Padding = new Padding(4, 2, 0, 0), BackColor = Theme.Panel, ShowItemToolTips = false };
             body = new Panel { Dock = DockStyle.Fill, BackColor = Theme.RibbonBg };
             var line = new Panel { Dock = DockStyle.Bottom, Height = 1, BackColor = Theme.Border };
             Controls.Add(body);
@@ -72,7 +72,8 @@ namespace Inventory
             Action fit = () =>
             {
                 int w = ts.Padding.Horizontal + 4;
-                foreach (ToolStripItem it in ts.Items) w += it.Width + it.Margin.Horizontal;
+                // у выпадающей кнопки к ширине добавляется стрелка
+                foreach (ToolStripItem it in ts.Items) w += it.Width + it.Margin.Horizontal + (it is ToolStripDropDownButton ? 16 : 0);
                 ts.Width = w;
                 grp.Width = Math.Max(w, TextRenderer.MeasureText(caption, cap.Font).Width + 8) + 4;
             };
