@@ -9,11 +9,7 @@ namespace Inventory.Tests
     {
         static CanvasDriver Walled()
         {
-            var d = new PlanDocument();
-            var w = new WallShape { Thickness = 3.8f, Closed = true };
-            w.Points.AddRange(new[] { new PointF(50, 50), new PointF(150, 50), new PointF(150, 120), new PointF(50, 120) });
-            d.Shapes.Add(w);
-            var c = new CanvasDriver(d);
+            var c = CanvasDriver.Walled();
             c.SetTool(ToolKind.Wall);
             return c;
         }

@@ -16,6 +16,16 @@ namespace Inventory.Tests
             FitAll();
         }
 
+        /// <summary>Канва с замкнутыми стенами 100 × 70 мм листа (10 × 7 м при 1:100).</summary>
+        public static CanvasDriver Walled()
+        {
+            var d = new PlanDocument();
+            var w = new WallShape { Thickness = 3.8f, Closed = true };
+            w.Points.AddRange(new[] { new PointF(50, 50), new PointF(150, 50), new PointF(150, 120), new PointF(50, 120) });
+            d.Shapes.Add(w);
+            return new CanvasDriver(d);
+        }
+
         MouseEventArgs At(PointF world, MouseButtons b = MouseButtons.Left, int clicks = 1)
         {
             PointF s = W2S(world);

@@ -11,14 +11,9 @@ namespace Inventory.Tests
 {
     public class ToolTests
     {
-        /// <summary>Канва с замкнутыми стенами 100 × 70 мм листа (10 × 7 м при 1:100).</summary>
         CanvasDriver Walled()
         {
-            var d = new PlanDocument();
-            var w = new WallShape { Thickness = 3.8f, Closed = true };
-            w.Points.AddRange(new[] { new PointF(50, 50), new PointF(150, 50), new PointF(150, 120), new PointF(50, 120) });
-            d.Shapes.Add(w);
-            var c = new CanvasDriver(d);
+            var c = CanvasDriver.Walled();
             c.Hint += s => hint = s;
             return c;
         }
