@@ -188,7 +188,11 @@ namespace Inventory
         void ViewChangedNow() { if (ViewChanged != null) ViewChanged(this, EventArgs.Empty); Invalidate(); }
 
         // ------------------------------------------------------------ выделение
-        IEnumerable<Shape> Pickable() { return doc.Shapes.Where(s => doc.IsVisible(s) && !doc.IsLocked(s)); }
+        /// <summary>Видимые объекты незаблокированных слоёв, кроме заблокированных подложек.</summary>
+        IEnumerable<Shape> Pickable()
+        {
+            return doc.Shapes.Where(s => doc.IsVisible(s) && !doc.IsLocked(s) && !(s is ImageShape && ((ImageShape)s).Locked));
+        }
 
         /// <summary>Ближайший объект в пределах нескольких пикселей; при равенстве — верхний.</summary>
         Shape HitTest(PointF p)
@@ -756,8 +760,8 @@ namespace Inventory
                     dragLast = Snap(raw, dragStart);
                     break;
                 default:
-                    cursor = Tool == ToolKind.Select && paste == null ? raw : Snap(raw, pts.Count > 0 ? pts[pts.Count - 1] : (PointF?)null);
-                    if (paste != null) cursor = Snap(raw, null);
+                    cursor = paste != null ? Snap(raw, null)
+                        : Tool == ToolKind.Select ? raw : Snap(raw, pts.Count > 0 ? pts[pts.Count - 1] : (PointF?)null);
                     break;
             }
             if (drag != Drag.None && drag != Drag.Tool) cursor = raw;

@@ -144,7 +144,7 @@ namespace Inventory.Tests
             c.Click(new PointF(160, 60));
             Assert.Empty(c.Selection);
             c.SelectAll();
-            Assert.Equal(new Shape[] { img }, c.Selection);
+            Assert.Empty(c.Selection);
         }
 
         [Fact]
