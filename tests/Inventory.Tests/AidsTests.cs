@@ -22,7 +22,7 @@ namespace Inventory.Tests
             var c = Walled();
             c.Doc.GridStep = 5;
             c.GridSnap = true;
-            c.Click(new PointF(202, 51)); c.Click(new PointF(238, 74));
+            c.ClickAt(new PointF(202, 51)); c.ClickAt(new PointF(238, 74));
             Assert.Equal(new[] { new PointF(200, 50), new PointF(240, 75) }, NewWall(c));
         }
 
@@ -31,7 +31,7 @@ namespace Inventory.Tests
         {
             var c = Walled();
             c.OSnap = true;
-            c.Click(new PointF(151.5f, 51)); c.Click(new PointF(220, 80));
+            c.ClickAt(new PointF(151.5f, 51)); c.ClickAt(new PointF(220, 80));
             Assert.Equal(new PointF(150, 50), NewWall(c)[0]);
         }
 
@@ -40,7 +40,7 @@ namespace Inventory.Tests
         {
             var c = Walled();
             c.Ortho = true;
-            c.Click(new PointF(200, 60)); c.Click(new PointF(250, 64));
+            c.ClickAt(new PointF(200, 60)); c.ClickAt(new PointF(250, 64));
             var p = NewWall(c);
             Assert.Equal(p[0].Y, p[1].Y);
         }
@@ -51,7 +51,7 @@ namespace Inventory.Tests
             var c = Walled();
             c.Tracking = true;
             c.MoveTo(new PointF(150, 120));
-            c.Click(new PointF(200, 121)); c.Click(new PointF(260, 90));
+            c.ClickAt(new PointF(200, 121)); c.ClickAt(new PointF(260, 90));
             Assert.Equal(120, NewWall(c)[0].Y);
         }
 

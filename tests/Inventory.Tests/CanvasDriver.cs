@@ -35,7 +35,7 @@ namespace Inventory.Tests
         public void Down(PointF p, MouseButtons b = MouseButtons.Left, int clicks = 1) { OnMouseDown(At(p, b, clicks)); }
         public void MoveTo(PointF p) { OnMouseMove(At(p, MouseButtons.None)); }
         public void Up(PointF p) { OnMouseUp(At(p)); }
-        public void Click(PointF p) { MoveTo(p); Down(p); Up(p); }
+        public void ClickAt(PointF p) { MoveTo(p); Down(p); Up(p); }
         public void DragFrom(PointF a, PointF b) { MoveTo(a); Down(a); MoveTo(b); Up(b); }
         public void Key(Keys k) { OnKeyDown(new KeyEventArgs(k)); }
     }

@@ -56,12 +56,12 @@ namespace Inventory.Tests
         {
             RectShape a = R(50, 50);
             var c = Canvas(a);
-            c.Click(new PointF(55, 55));
+            c.ClickAt(new PointF(55, 55));
             Assert.Equal(a, c.Selection.Single());
             c.CopySelection();
             c.PasteClipboard();
             Assert.Single(c.Doc.Shapes);
-            c.Click(new PointF(200, 150));
+            c.ClickAt(new PointF(200, 150));
             Assert.Equal(2, c.Doc.Shapes.Count);
             var copy = (RectShape)c.Selection.Single();
             Assert.NotSame(a, copy);
@@ -89,7 +89,7 @@ namespace Inventory.Tests
         {
             RectShape a = R(50, 50, 20, 10), b = R(100, 50);
             var c = Canvas(a, b);
-            c.Click(new PointF(55, 55));
+            c.ClickAt(new PointF(55, 55));
             c.Key(Keys.R);
             Assert.Equal(10, a.W, 3);
             Assert.Equal(20, a.H, 3);
@@ -140,8 +140,8 @@ namespace Inventory.Tests
             var img = new ImageShape { X = 150, Y = 50, W = 30, H = 30, Locked = true };
             var c = Canvas(onLocked, img);
             c.Doc.GetLayer("Оформление").Locked = true;
-            c.Click(new PointF(55, 55));
-            c.Click(new PointF(160, 60));
+            c.ClickAt(new PointF(55, 55));
+            c.ClickAt(new PointF(160, 60));
             Assert.Empty(c.Selection);
             c.SelectAll();
             Assert.Empty(c.Selection);

@@ -30,7 +30,7 @@ namespace Inventory.Tests
             var c = Walled();
             c.WallThicknessM = 0.25f; c.WallMat = WallMaterial.Бетонная;
             c.SetTool(ToolKind.Wall);
-            c.Click(new PointF(200, 50)); c.Click(new PointF(250, 50)); c.Click(new PointF(250, 100));
+            c.ClickAt(new PointF(200, 50)); c.ClickAt(new PointF(250, 50)); c.ClickAt(new PointF(250, 100));
             c.Key(Keys.Enter);
             var w = (WallShape)c.Doc.Shapes.Last();
             Assert.Equal(3, w.Points.Count);
@@ -46,7 +46,7 @@ namespace Inventory.Tests
             var c = Walled();
             c.DoorWidthM = 0.8f; c.DoorDouble = true;
             c.SetTool(ToolKind.Door);
-            c.Click(new PointF(151, 80));
+            c.ClickAt(new PointF(151, 80));
             var door = (DoorShape)c.Doc.Shapes.Last();
             Assert.Equal(150, door.X, 0);
             Assert.Equal(80, door.Y, 0);
@@ -57,7 +57,7 @@ namespace Inventory.Tests
 
             c.WindowLenM = 1.5f;
             c.SetTool(ToolKind.Window);
-            c.Click(new PointF(100, 49));
+            c.ClickAt(new PointF(100, 49));
             var win = (WindowShape)c.Doc.Shapes.Last();
             Assert.Equal(50, win.Y, 0);
             Assert.Equal(0, win.Angle, 1);
@@ -69,7 +69,7 @@ namespace Inventory.Tests
         {
             var c = Walled();
             c.SetTool(ToolKind.Door);
-            c.Click(new PointF(100, 85));
+            c.ClickAt(new PointF(100, 85));
             Assert.Single(c.Doc.Shapes);
             Assert.Contains("нет стены", hint);
         }
@@ -81,7 +81,7 @@ namespace Inventory.Tests
             c.Doc.Shapes.Add(new RoomShape { Floor = "2", Apartment = "5", Number = "3" });
             c.CurrentFloor = "2"; c.CurrentApartment = "5";
             c.SetTool(ToolKind.RoomAuto);
-            c.Click(new PointF(100, 85));
+            c.ClickAt(new PointF(100, 85));
             var r = (RoomShape)c.Doc.Shapes.Last();
             Assert.Equal("4", r.Number);
             Assert.Equal("2", r.Floor);
@@ -94,7 +94,7 @@ namespace Inventory.Tests
         {
             var c = Walled();
             c.SetTool(ToolKind.RoomAuto);
-            c.Click(new PointF(300, 250));
+            c.ClickAt(new PointF(300, 250));
             Assert.Single(c.Doc.Shapes);
             Assert.Equal("Точка находится вне стен.", hint);
         }
@@ -107,7 +107,7 @@ namespace Inventory.Tests
             c.Doc.Shapes.Add(new WellShape { Network = NetworkKind.Водопровод, Number = "7" });
             c.CurrentNetwork = NetworkKind.Канализация;
             c.SetTool(ToolKind.Well);
-            c.Click(new PointF(200, 200));
+            c.ClickAt(new PointF(200, 200));
             var w = (WellShape)c.Doc.Shapes.Last();
             Assert.Equal(NetworkKind.Канализация, w.Network);
             Assert.Equal("3", w.Number);
@@ -118,10 +118,10 @@ namespace Inventory.Tests
         {
             var c = Walled();
             c.SetTool(ToolKind.MeasureDist);
-            c.Click(new PointF(200, 50)); c.Click(new PointF(230, 90));
+            c.ClickAt(new PointF(200, 50)); c.ClickAt(new PointF(230, 90));
             Assert.Equal(5f, Number(hint, "Расстояние:"), 1);
             c.SetTool(ToolKind.MeasureArea);
-            c.Click(new PointF(200, 50)); c.Click(new PointF(240, 50)); c.Click(new PointF(240, 80));
+            c.ClickAt(new PointF(200, 50)); c.ClickAt(new PointF(240, 50)); c.ClickAt(new PointF(240, 80));
             c.Key(Keys.Enter);
             Assert.Equal(6f, Number(hint, "Площадь:"), 1);
             Assert.Single(c.Doc.Shapes);
@@ -132,7 +132,7 @@ namespace Inventory.Tests
         {
             var c = Walled();
             c.SetTool(ToolKind.Polyline);
-            c.Click(new PointF(200, 50)); c.Click(new PointF(250, 50));
+            c.ClickAt(new PointF(200, 50)); c.ClickAt(new PointF(250, 50));
             c.Key(Keys.Escape);
             Assert.Single(c.Doc.Shapes);
             Assert.Equal(ToolKind.Polyline, c.Tool);
@@ -152,8 +152,8 @@ namespace Inventory.Tests
             c.CurrentNetwork = NetworkKind.Газопровод;
             c.SetTool(tool);
             var p = new[] { new PointF(200, 50), new PointF(250, 50), new PointF(250, 90) }.Take(points).ToArray();
-            foreach (var q in p) c.Click(q);
-            if (points == 3) c.Click(p[0]);
+            foreach (var q in p) c.ClickAt(q);
+            if (points == 3) c.ClickAt(p[0]);
             else c.Down(p[1], MouseButtons.Left, 2);
             var s = (PolyBase)c.Doc.Shapes.Last();
             Assert.IsType(made, s);
@@ -183,12 +183,12 @@ namespace Inventory.Tests
         {
             var c = Walled();
             c.SetTool(ToolKind.Line);
-            c.Click(new PointF(200, 50)); c.Click(new PointF(260, 50));
+            c.ClickAt(new PointF(200, 50)); c.ClickAt(new PointF(260, 50));
             Assert.Equal(60, Geo.Length(((LineShape)c.Doc.Shapes.Last()).Points), 0);
             c.SetTool(ToolKind.Dimension);
-            c.Click(new PointF(200, 150)); c.Click(new PointF(260, 150));
+            c.ClickAt(new PointF(200, 150)); c.ClickAt(new PointF(260, 150));
             Assert.IsType<LineShape>(c.Doc.Shapes.Last());
-            c.Click(new PointF(230, 140));
+            c.ClickAt(new PointF(230, 140));
             var dim = (DimensionShape)c.Doc.Shapes.Last();
             Assert.Equal(6f, float.Parse(dim.Label.Replace(',', '.'), CultureInfo.InvariantCulture), 1);
             Assert.Equal(10, dim.Offset, 0);
@@ -200,9 +200,9 @@ namespace Inventory.Tests
             var c = Walled();
             c.SignCode = "WC"; c.SignSize = 6;
             c.SetTool(ToolKind.Sign);
-            c.Click(new PointF(200, 50));
+            c.ClickAt(new PointF(200, 50));
             c.Key(Keys.R);
-            c.Click(new PointF(220, 50));
+            c.ClickAt(new PointF(220, 50));
             var signs = c.Doc.Shapes.OfType<SymbolShape>().ToList();
             Assert.Equal(new[] { 0f, 90f }, signs.Select(s => s.Rotation));
             Assert.All(signs, s => Assert.Equal("WC", s.Code));
