@@ -15,7 +15,6 @@ namespace Inventory
         public WallShape() { Layer = "Стены"; Thickness = 3.8f; Material = WallMaterial.Кирпичная; }
 
         [Category("Стена"), DisplayName("Толщина, мм")] public float Thickness { get; set; }
-        [Category("Стена"), DisplayName("Толщина, м"), System.Xml.Serialization.XmlIgnore] public string ThicknessM { get { return Meters(Thickness); } }
         [Category("Стена"), DisplayName("Материал")] public WallMaterial Material { get; set; }
         [Category("Стена"), DisplayName("Замкнута")] public bool Closed { get; set; }
         protected override bool IsClosed { get { return Closed; } }
