@@ -430,6 +430,9 @@ namespace Inventory
             Invalidate();
         }
 
+        /// <summary>Последняя точка инструмента — опора для орто.</summary>
+        PointF? LastPoint { get { return pts.Count > 0 ? pts[pts.Count - 1] : (PointF?)null; } }
+
         void CancelTool() { pts.Clear(); drag = Drag.None; guides.Clear(); Invalidate(); }
 
         static bool IsPolyTool(ToolKind t)
@@ -681,7 +684,7 @@ namespace Inventory
             if (e.Button != MouseButtons.Left) return;
 
             if (Tool == ToolKind.Select) { SelectDown(raw); return; }
-            PointF p = Snap(raw, pts.Count > 0 ? pts[pts.Count - 1] : (PointF?)null);
+            PointF p = Snap(raw, LastPoint);
             if (IsPolyTool(Tool) && e.Clicks >= 2) { FinishPoly(false); return; }
             if (IsDragTool(Tool)) { drag = Drag.Tool; dragStart = dragLast = p; return; }
             ToolClick(p);
@@ -761,7 +764,7 @@ namespace Inventory
                     break;
                 default:
                     cursor = paste != null ? Snap(raw, null)
-                        : Tool == ToolKind.Select ? raw : Snap(raw, pts.Count > 0 ? pts[pts.Count - 1] : (PointF?)null);
+                        : Tool == ToolKind.Select ? raw : Snap(raw, LastPoint);
                     break;
             }
             if (drag != Drag.None && drag != Drag.Tool) cursor = raw;
