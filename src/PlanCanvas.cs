@@ -427,13 +427,19 @@ namespace Inventory
             if (t != ToolKind.Select) { Selection.Clear(); SelectionChangedNow(); }
             if (ToolChanged != null) ToolChanged(this, EventArgs.Empty);
             Say(ToolName(t));
+            Focus();
             Invalidate();
         }
 
         /// <summary>Последняя точка инструмента — опора для орто.</summary>
         PointF? LastPoint { get { return pts.Count > 0 ? pts[pts.Count - 1] : (PointF?)null; } }
 
-        void CancelTool() { pts.Clear(); drag = Drag.None; guides.Clear(); Invalidate(); }
+        void CancelTool()
+        {
+            // правка «вживую» (перенос, ручка) не доведена до Commit — объекты возвращаются
+            if ((drag == Drag.Move || drag == Drag.Grip) && dragMoved) Revert();
+            pts.Clear(); drag = Drag.None; guides.Clear(); snapMark = null; trackFrom = null; Invalidate();
+        }
 
         static bool IsPolyTool(ToolKind t)
         {
@@ -778,6 +784,7 @@ namespace Inventory
             Drag was = drag;
             drag = Drag.None;
             guides.Clear();
+            if (Tool == ToolKind.Select) { snapMark = null; trackFrom = null; }
             switch (was)
             {
                 case Drag.Move:

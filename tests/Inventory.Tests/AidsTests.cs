@@ -53,6 +53,22 @@ namespace Inventory.Tests
             c.MoveTo(new PointF(150, 120));
             c.ClickAt(new PointF(200, 121)); c.ClickAt(new PointF(260, 90));
             Assert.Equal(120, NewWall(c)[0].Y);
+
+            c.MoveTo(new PointF(300, 121));
+            c.Key(Keys.Escape);
+            c.MoveTo(new PointF(300, 160));
+            Assert.Equal(ToolKind.Select, c.Tool);
+            using (var bmp = new Bitmap(c.Width, c.Height))
+            {
+                c.DrawToBitmap(bmp, new Rectangle(0, 0, c.Width, c.Height));
+                Point a = Point.Round(c.W2S(new PointF(150, 115))), b = Point.Round(c.W2S(new PointF(300, 160)));
+                for (int x = a.X; x < b.X; x++)
+                    for (int y = a.Y; y < b.Y; y++)
+                    {
+                        Color px = bmp.GetPixel(x, y);
+                        Assert.False(px.G - px.R > 60 && px.G - px.B > 60, "линия отслеживания в «Выборе»");
+                    }
+            }
         }
 
         [Fact]

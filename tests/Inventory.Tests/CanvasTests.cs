@@ -133,6 +133,24 @@ namespace Inventory.Tests
         }
 
         [Fact]
+        public void EscDuringAMoveOrAGripDragPutsTheShapeBackWithNoUndoStep()
+        {
+            var c = Canvas(R(50, 50));
+            c.ClickAt(new PointF(55, 55));
+            c.Down(new PointF(55, 55)); c.MoveTo(new PointF(65, 55)); c.Key(Keys.Escape); c.Up(new PointF(65, 55));
+            Assert.Equal(50, ((RectShape)c.Doc.Shapes[0]).X, 3);
+            c.ClickAt(new PointF(55, 55));
+            c.Down(new PointF(70, 60)); c.MoveTo(new PointF(90, 80)); c.Key(Keys.Escape); c.Up(new PointF(90, 80));
+            Assert.Equal(20, ((RectShape)c.Doc.Shapes[0]).W, 3);
+
+            c.DragFrom(new PointF(55, 55), new PointF(55, 75));
+            Assert.Equal(70, ((RectShape)c.Doc.Shapes[0]).Y, 0);
+            c.Undo();
+            var r = (RectShape)c.Doc.Shapes[0];
+            Assert.Equal(new[] { 50f, 50f, 20f }, new[] { r.X, r.Y, r.W });
+        }
+
+        [Fact]
         public void LockedLayersAndLockedImagesAreNotPicked()
         {
             var onLocked = R(50, 50);
