@@ -291,8 +291,9 @@ namespace Inventory
                 case "text":
                 {
                     using (Font f = new Font("Times New Roman", 24, FontStyle.Bold, GraphicsUnit.Pixel))
+                    using (SolidBrush b = new SolidBrush(Ink))
                     {
-                        g.DrawString("A", f, new SolidBrush(Ink), 5, 1);
+                        g.DrawString("A", f, b, 5, 1);
                     }
                     break;
                 }
@@ -307,8 +308,9 @@ namespace Inventory
                         g.DrawLine(p, 25, 22, 29, 18);
                     }
                     using (Font f = new Font("Arial", 8, GraphicsUnit.Pixel))
+                    using (SolidBrush b = new SolidBrush(Bl))
                     {
-                        g.DrawString("5.0", f, new SolidBrush(Bl), 9f, 9f);
+                        g.DrawString("5.0", f, b, 9f, 9f);
                     }
                     break;
                 }
@@ -568,7 +570,7 @@ namespace Inventory
                 }
                 case "header":
                 {
-                    using (Font f = new Font("Arial", 9, FontStyle.Bold, GraphicsUnit.Pixel)) { g.DrawString("ПЛАН", f, new SolidBrush(Ink), 3f, 6f); }
+                    using (Font f = new Font("Arial", 9, FontStyle.Bold, GraphicsUnit.Pixel)) using (SolidBrush b = new SolidBrush(Ink)) { g.DrawString("ПЛАН", f, b, 3f, 6f); }
                     using (Pen p = new Pen(Ink, 1.5f))
                     {
                         g.DrawLine(p, 6, 20, 26, 20);
@@ -719,12 +721,13 @@ namespace Inventory
                 {
                     using (SolidBrush below = new SolidBrush(Color.FromArgb(180, 190, 200))) { g.FillRectangle(below, 4, 4, 16, 16); }
                     using (SolidBrush above = new SolidBrush(key == "front" ? Bl : Color.FromArgb(220, 225, 230))) { g.FillRectangle(above, 12, 12, 16, 16); }
-                    // For back, the lower-left square is painted over in blue after the light
-                    // square is drawn. This puts the highlighted square visually underneath the
-                    // other one, the reverse of front.
+                    // For back, the lower-left square is painted over in blue and the light
+                    // square is drawn again over it. This puts the highlighted square visually
+                    // underneath the other one, the reverse of front.
                     if (key == "back")
                     {
                         using (SolidBrush p0 = new SolidBrush(Bl)) { g.FillRectangle(p0, 4, 4, 16, 16); }
+                        using (SolidBrush p1 = new SolidBrush(Color.FromArgb(220, 225, 230))) { g.FillRectangle(p1, 12, 12, 16, 16); }
                     }
                     break;
                 }
@@ -968,10 +971,11 @@ namespace Inventory
                             g.DrawLines(curve, new PointF[] { new PointF(3, 25), new PointF(14, 25), new PointF(14, 8), new PointF(29, 8) });
                         }
                         using (Font f = new Font("Arial", 9, FontStyle.Bold, GraphicsUnit.Pixel))
+                        using (SolidBrush b = new SolidBrush(clr))
                         {
                             // The network's code text is drawn in the same colour as its line, to
                             // the right of the vertical step of the polyline.
-                            g.DrawString(Networks.CodeOf(kind), f, new SolidBrush(clr), 16, 13);
+                            g.DrawString(Networks.CodeOf(kind), f, b, 16, 13);
                         }
                     }
                     else if (key.StartsWith("sign:"))

@@ -134,9 +134,9 @@ namespace Inventory {
             FillTemplateTree();
             FillSymbolTree();
             RefreshUserList();
-            // A template is inserted on a single click; clicking empty space inserts nothing
-            // because no item is selected.
-            userList.Click += (s, e) => InsertUserTemplate();
+            // A template is inserted on a single click; clicking empty space clears the selection,
+            // so nothing is inserted because no item is selected.
+            userList.MouseClick += (s, e) => { if (userList.IndexFromPoint(e.Location) < 0) userList.ClearSelected(); InsertUserTemplate(); };
         }
 
         void BuildStatus() {

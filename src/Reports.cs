@@ -86,12 +86,13 @@ img.plan{max-width:100%;border:1px solid #888}
         public static string NumKey(string s)
         {
             int n;
-            // Whole numbers are zero-padded to eight digits so that text comparison follows
-            // numeric order. For example, "2", "11" and "101" become "00000002", "00000011" and
-            // "00000101". Any text that is not a whole number keeps its value behind a "~" prefix,
-            // so it does not collide with a padded number. Null is treated as an empty string.
-            if (int.TryParse((s ?? "").Trim(), out n)) return n.ToString("D8");
-            return "~" + (s ?? "");
+            // Whole numbers are zero-padded to eight digits behind a "0" prefix so that text
+            // comparison follows numeric order. For example, "2", "11" and "101" become "000000002",
+            // "000000011" and "000000101". Any text that is not a whole number keeps its value behind
+            // a "1" prefix, so it sorts after every padded number under ordinal and culture-sensitive
+            // comparison alike. Null is treated as an empty string.
+            if (int.TryParse((s ?? "").Trim(), out n)) return "0" + n.ToString("D8");
+            return "1" + (s ?? "");
         }
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace Inventory
             }
         }
         [XmlIgnore, Browsable(false)]
-        public float ReducedArea { get { return (float)Math.Round(Area * Coefficient, 2); } }
+        public float ReducedArea { get { return (float)Math.Round(Area * Coefficient, 2, MidpointRounding.AwayFromZero); } }
         [XmlIgnore, Browsable(false)]
         public bool IsSummer { get { return Usage == RoomUsage.Лоджия || Usage == RoomUsage.Балкон || Usage == RoomUsage.Терраса || Usage == RoomUsage.Веранда; } }
         // учитывается ли помещение — контуры нет

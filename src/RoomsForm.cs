@@ -269,8 +269,15 @@ public class RoomsForm : Form {
                      .ThenBy(r => r.Centroid().X))
                 r.Number = (n++).ToString();
         }
-        // Numbers feed both the tree labels and the sort order, so both are rebuilt.
-        FillTree(); FillGrid(); canvas.Invalidate();
+        // Numbers feed both the tree labels and the sort order, so both are rebuilt. The node with
+        // the same tag is selected again, so the grid keeps the chosen floor, apartment or room.
+        object tag = tree.SelectedNode?.Tag;
+        FillTree();
+        Func<TreeNodeCollection, TreeNode> same = null;
+        same = ns => ns.Cast<TreeNode>().Select(x => Equals(x.Tag, tag) || (x.Tag is string[] a && tag is string[] b && a.SequenceEqual(b)) ? x : same(x.Nodes))
+                       .FirstOrDefault(x => x != null);
+        tree.SelectedNode = same(tree.Nodes);
+        FillGrid(); canvas.Invalidate();
     }
 }
 }

@@ -81,10 +81,11 @@ namespace Inventory
             for (int i = 0; i < lines.Length; i++)
             {
                 // Each line is measured on its own, so alignment applies per line, just as
-                // DrawString does with multiline text.
+                // DrawString does with multiline text. The insertion point turns with the text
+                // around X,Y, as in Draw.
                 float wid = Fonts.Measure(lines[i], FontName, Height, Bold).Width;
                 float x = Align == TextAlign.Вправо ? X - wid : (Align == TextAlign.По_центру ? X - wid / 2 : X);
-                w.Text(new PointF(x, Y + lh * (i + 1) - Height * 0.25f), Height * 0.7f, lines[i], Layer, Rotation, Color);
+                w.Text(Geo.Rot(new PointF(x, Y + lh * (i + 1) - Height * 0.25f), new PointF(X, Y), Rotation), Height * 0.7f, lines[i], Layer, Rotation, Color);
             }
         }
     }
@@ -126,8 +127,9 @@ namespace Inventory
         public override IEnumerable<PointF> SnapPoints() { yield return new PointF(X, Y); }
         public override void ExportDxf(DxfWriter w)
         {
-            // DXF gets only a green frame plus the code text, not the symbol's drawing.
-            w.Rect(LocalRect, Layer, Color.Green);
+            // DXF gets only a green frame, turned with the symbol, plus the code text, not the
+            // symbol's drawing.
+            w.Poly(Geo.Corners(LocalRect).Select(p => Geo.Rot(p, new PointF(X, Y), Rotation)).ToList(), true, Layer, 0, Color.Green);
             // Code label sits near the left edge at a quarter of the symbol height and is not
             // rotated with the symbol.
             w.Text(new PointF(X - Size * Aspect / 2 + 0.3f, Y + Size * 0.15f), Size * 0.25f, Code, Layer, 0, Color.Black);

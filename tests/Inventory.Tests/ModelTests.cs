@@ -21,6 +21,10 @@ namespace Inventory.Tests
             Assert.Contains("Итого по кв.1</td><td class=\"r\">61,6</td>", html);
             Assert.Contains("Итого по кв.2</td><td class=\"r\">39,5</td>", html);
             Assert.Contains("Итого по зданию</td><td class=\"r\">119,9</td>", html);
+
+            rooms.Single(r => r.Apartment == "1" && r.Number == "2").Number = "1а";
+            html = System.Net.WebUtility.HtmlDecode(Reports.Explication(d));
+            Assert.True(html.IndexOf("<td class=\"c\">1а</td>") > html.IndexOf("<td class=\"c\">7</td>"));
         }
 
         [Fact]

@@ -54,6 +54,12 @@ namespace Inventory.Tests
             Assert.Contains(g.Children.OfType<TextShape>(), t => t.Text == "ПОЭТАЖНЫЙ ПЛАН");
             Assert.Equal(d.Shapes.OfType<WallShape>().Count(), g.Children.Count(s => s.Layer == "Стены"));
             Assert.Equal(13, g.Children.OfType<PolylineShape>().Count(s => s.Layer == "Помещения"));
+
+            var sw = new StringWriter();
+            new TextShape { X = 50, Y = 50, Text = "А\nБ", Height = 10, Rotation = 90 }.ExportDxf(new DxfWriter(sw, 100));
+            Assert.Contains("10\r\n29.5\r\n20\r\n50\r\n", sw.ToString());
+            new SymbolShape { X = 50, Y = 50, Size = 10, Rotation = 90 }.ExportDxf(new DxfWriter(sw, 100));
+            Assert.Contains("10\r\n55\r\n20\r\n62\r\n", sw.ToString());
         }
 
         [Fact]
