@@ -719,16 +719,11 @@ namespace Inventory
                 case "front":
                 case "back":
                 {
-                    using (SolidBrush below = new SolidBrush(Color.FromArgb(180, 190, 200))) { g.FillRectangle(below, 4, 4, 16, 16); }
+                    // For back, the lower-left square is the blue one and the light square is
+                    // drawn over it. This puts the highlighted square visually underneath the
+                    // other one, the reverse of front.
+                    using (SolidBrush below = new SolidBrush(key == "back" ? Bl : Color.FromArgb(180, 190, 200))) { g.FillRectangle(below, 4, 4, 16, 16); }
                     using (SolidBrush above = new SolidBrush(key == "front" ? Bl : Color.FromArgb(220, 225, 230))) { g.FillRectangle(above, 12, 12, 16, 16); }
-                    // For back, the lower-left square is painted over in blue and the light
-                    // square is drawn again over it. This puts the highlighted square visually
-                    // underneath the other one, the reverse of front.
-                    if (key == "back")
-                    {
-                        using (SolidBrush p0 = new SolidBrush(Bl)) { g.FillRectangle(p0, 4, 4, 16, 16); }
-                        using (SolidBrush p1 = new SolidBrush(Color.FromArgb(220, 225, 230))) { g.FillRectangle(p1, 12, 12, 16, 16); }
-                    }
                     break;
                 }
                 case "template":
