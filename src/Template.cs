@@ -56,26 +56,26 @@ namespace Inventory
             // Stamp coordinates are relative to its top-left corner. Kit places the stamp using
             // these same sizes.
             const float w = 185, h = 40;
-            var L = new List<Shape>
+            var parts = new List<Shape>
             {
                 new RectShape { X = 0, Y = 0, W = w, H = h, LineWidth = 0.5f, Layer="Оформление",
                                 Filled = true, FillColor = Color.White },
-                Inventory.TemplateBuilder.L(0, 8, w, 8), Inventory.TemplateBuilder.L(0, 16, 70, 16), Inventory.TemplateBuilder.L(0, 24, 70, 24), Inventory.TemplateBuilder.L(0, 32, 70, 32),
-                Inventory.TemplateBuilder.L(70, 8, 70, h, .4f), Inventory.TemplateBuilder.L(25, 8, 25, h), Inventory.TemplateBuilder.L(70, 22, w, 22),
-                Inventory.TemplateBuilder.L(140, 22, 140, h), Inventory.TemplateBuilder.L(140, 31, w, 31),
-                Inventory.TemplateBuilder.T(d.Organization ?? "", w / 2, 1.8f, 3.2f, true, TextAlign.По_центру),
-                Inventory.TemplateBuilder.T("Исполнил",     1, 9.8f, 2.4f), Inventory.TemplateBuilder.T(d.Executor ?? "", 26, 9.8f, 2.4f),
-                Inventory.TemplateBuilder.T("Проверил",     1, 17.8f, 2.4f),
-                Inventory.TemplateBuilder.T("Дата",         1, 25.8f, 2.4f), Inventory.TemplateBuilder.T(d.SurveyDate ?? "", 26, 25.8f, 2.4f),
-                Inventory.TemplateBuilder.T("Инв. №",       1, 33.8f, 2.4f), Inventory.TemplateBuilder.T(d.InventoryNumber ?? "", 26, 33.8f, 2.4f),
-                Inventory.TemplateBuilder.T(d.FullAddress(), 105, 10, 2.8f, true, TextAlign.По_центру),
-                Inventory.TemplateBuilder.T("Литера " + d.Litera + "   КН " + (d.CadastralNumber ?? ""), 105, 15.5f, 2.4f, false, TextAlign.По_центру),
-                Inventory.TemplateBuilder.T("Поэтажный план", 105, 26, 3.4f, true, TextAlign.По_центру),
-                Inventory.TemplateBuilder.T("Масштаб", 162, 23.5f, 2.2f, false, TextAlign.По_центру),
-                Inventory.TemplateBuilder.T("1:" + d.Scale, 162, 26.5f, 3, true, TextAlign.По_центру),
-                Inventory.TemplateBuilder.T("Лист 1", 162, 33.5f, 2.6f, false, TextAlign.По_центру),
+                L(0, 8, w, 8), L(0, 16, 70, 16), L(0, 24, 70, 24), L(0, 32, 70, 32),
+                L(70, 8, 70, h, .4f), L(25, 8, 25, h), L(70, 22, w, 22),
+                L(140, 22, 140, h), L(140, 31, w, 31),
+                T(d.Organization ?? "", w / 2, 1.8f, 3.2f, true, TextAlign.По_центру),
+                T("Исполнил",     1, 9.8f, 2.4f), T(d.Executor ?? "", 26, 9.8f, 2.4f),
+                T("Проверил",     1, 17.8f, 2.4f),
+                T("Дата",         1, 25.8f, 2.4f), T(d.SurveyDate ?? "", 26, 25.8f, 2.4f),
+                T("Инв. №",       1, 33.8f, 2.4f), T(d.InventoryNumber ?? "", 26, 33.8f, 2.4f),
+                T(d.FullAddress(), 105, 10, 2.8f, true, TextAlign.По_центру),
+                T("Литера " + d.Litera + "   КН " + (d.CadastralNumber ?? ""), 105, 15.5f, 2.4f, false, TextAlign.По_центру),
+                T("Поэтажный план", 105, 26, 3.4f, true, TextAlign.По_центру),
+                T("Масштаб", 162, 23.5f, 2.2f, false, TextAlign.По_центру),
+                T("1:" + d.Scale, 162, 26.5f, 3, true, TextAlign.По_центру),
+                T("Лист 1", 162, 33.5f, 2.6f, false, TextAlign.По_центру),
             };
-            return Grp("Штамп БТИ", L.ToArray());
+            return Grp("Штамп БТИ", parts.ToArray());
         }
 
         /// <summary>Готовый коллектив: рамка + штамп + заголовок + север.</summary>
