@@ -406,11 +406,11 @@ namespace Inventory {
             ToolBtn(g, "Площадь", "area", ToolKind.MeasureArea);
 
             // ----- Вывод -----
-            RibbonPage gip = ribbon.AddPage("Вывод");
-            g = ribbon.AddGroup(gip, "Полная версия");
+            RibbonPage output = ribbon.AddPage("Вывод");
+            g = ribbon.AddGroup(output, "Полная версия");
             Ribbon.Btn(g, "Купить", "buy", (s, e) => Demo.OpenBuyPage(), "Купить полную версию на britelor.example");
             Ribbon.Btn(g, "Что даёт\nлицензия", "help", (s, e) => Demo.ShowBuy(this, null));
-            g = ribbon.AddGroup(gip, "Документы");
+            g = ribbon.AddGroup(output, "Документы");
             Ribbon.Btn(g, "Отчёты", "report", (s, e) => OpenReports());
         }
 
@@ -462,7 +462,7 @@ namespace Inventory {
             };
             // помещения и квартиры
             TreeNode rooms = node(root, "ПЛОЩАДНЫЕ ОБЪЕКТЫ", "roomauto", null, true);
-            Action<string, MainAux, RoomUsage, LivingKind> RoomPreset = (purpose, ma, us, lk) => {
+            Action<string, MainAux, RoomUsage, LivingKind> roomPreset = (purpose, ma, us, lk) => {
                 canvas.RoomPreset = new RoomShape { Purpose = purpose, MainAux = ma, Usage = us, Living = lk,
                     Roman = us == RoomUsage.Общего_пользования };
                 // A contour room only shows its border: sizes and the top label text are turned
@@ -470,19 +470,19 @@ namespace Inventory {
                 if (us == RoomUsage.Контур) { canvas.RoomPreset.ShowBorder = true; canvas.RoomPreset.ShowSizes = false; canvas.RoomPreset.TopMask = ""; }
                 canvas.SetTool(ToolKind.RoomAuto);
             };
-            TreeNode roomA = node(rooms, "Комната (щелчок внутри)", "roomauto", () => RoomPreset("Жилая комната", MainAux.Основная, RoomUsage.Помещение, LivingKind.Жилая), false);
+            TreeNode roomA = node(rooms, "Комната (щелчок внутри)", "roomauto", () => roomPreset("Жилая комната", MainAux.Основная, RoomUsage.Помещение, LivingKind.Жилая), false);
             foreach (string p in new[] { "Жилая комната", "Кухня", "Прихожая", "Коридор", "Санузел", "Ванная", "Туалет", "Кладовая", "Шкаф", "Гардеробная" }) {
                 string pp = p;
                 // Only living rooms and kitchens count as main area; every other preset in this
                 // list is auxiliary.
                 MainAux ma = (pp == "Жилая комната" || pp == "Кухня") ? MainAux.Основная : MainAux.Вспомогательная;
-                node(roomA, pp, "roomauto", () => RoomPreset(pp, ma, RoomUsage.Помещение, LivingKind.Жилая), false);
+                node(roomA, pp, "roomauto", () => roomPreset(pp, ma, RoomUsage.Помещение, LivingKind.Жилая), false);
             }
-            node(rooms, "Помещение общего пользования", "roomauto", () => RoomPreset("Лестничная клетка", MainAux.Вспомогательная, RoomUsage.Общего_пользования, LivingKind.Нежилая), false);
-            node(rooms, "Нежилое помещение", "roomauto", () => RoomPreset("Кабинет", MainAux.Основная, RoomUsage.Помещение, LivingKind.Нежилая), false);
-            node(rooms, "Лоджия (коэф. 0,5)", "roomauto", () => RoomPreset("Лоджия", MainAux.Вспомогательная, RoomUsage.Лоджия, LivingKind.Жилая), false);
-            node(rooms, "Балкон (коэф. 0,3)", "roomauto", () => RoomPreset("Балкон", MainAux.Вспомогательная, RoomUsage.Балкон, LivingKind.Жилая), false);
-            node(rooms, "Контур", "roompoly", () => RoomPreset("", MainAux.Вспомогательная, RoomUsage.Контур, LivingKind.Нежилая), false);
+            node(rooms, "Помещение общего пользования", "roomauto", () => roomPreset("Лестничная клетка", MainAux.Вспомогательная, RoomUsage.Общего_пользования, LivingKind.Нежилая), false);
+            node(rooms, "Нежилое помещение", "roomauto", () => roomPreset("Кабинет", MainAux.Основная, RoomUsage.Помещение, LivingKind.Нежилая), false);
+            node(rooms, "Лоджия (коэф. 0,5)", "roomauto", () => roomPreset("Лоджия", MainAux.Вспомогательная, RoomUsage.Лоджия, LivingKind.Жилая), false);
+            node(rooms, "Балкон (коэф. 0,3)", "roomauto", () => roomPreset("Балкон", MainAux.Вспомогательная, RoomUsage.Балкон, LivingKind.Жилая), false);
+            node(rooms, "Контур", "roompoly", () => roomPreset("", MainAux.Вспомогательная, RoomUsage.Контур, LivingKind.Нежилая), false);
             node(rooms, "Помещение по контуру (вручную)", "roompoly", () => canvas.SetTool(ToolKind.RoomPoly), false);
 
             TreeNode apts = node(root, "ОБЪЕДИНЕНИЕ ПЛОЩАДЕЙ", "apt", null, true);
@@ -642,10 +642,10 @@ namespace Inventory {
             // exists, so repeating the command does not stack duplicates; a null floor compares
             // equal to an empty one.
             if (makeLabel && !canvas.Doc.Shapes.OfType<AreaLabelShape>().Any(l => l.Mode == UnionKind.Квартира && l.Value == apt && (l.Floor ?? "") == (floor ?? ""))) {
-                RectangleF b = RectangleF.Empty; bool first = false;
+                RectangleF b = RectangleF.Empty; bool any = false;
                 // Geo.Union takes the flag by reference to tell the first rectangle from later
                 // ones, so the empty start rectangle does not pull the bounds toward the origin.
-                foreach (RoomShape r in rooms) b = Geo.Union(b, r.GetBounds(), ref first);
+                foreach (RoomShape r in rooms) b = Geo.Union(b, r.GetBounds(), ref any);
                 canvas.Doc.Shapes.Add(new AreaLabelShape {
                     Mode = UnionKind.Квартира, Value = apt, Floor = floor,
                     X = b.Right + 12, Y = b.Y + b.Height / 2f, Height = 3.5f
@@ -675,8 +675,8 @@ namespace Inventory {
             // Only one floor label per floor value is created; it is centred under the rooms, 22
             // units below their lower edge.
             if (makeLabel && !canvas.Doc.Shapes.OfType<AreaLabelShape>().Any(l => l.Mode == UnionKind.Этаж && l.Value == floor)) {
-                RectangleF b = RectangleF.Empty; bool first = false;
-                foreach (RoomShape r in rooms) b = Geo.Union(b, r.GetBounds(), ref first);
+                RectangleF b = RectangleF.Empty; bool any = false;
+                foreach (RoomShape r in rooms) b = Geo.Union(b, r.GetBounds(), ref any);
                 canvas.Doc.Shapes.Add(new AreaLabelShape { Mode = UnionKind.Этаж, Value = floor,
                     X = b.X + b.Width / 2, Y = b.Bottom + 22, Height = 4.5f });
             }

@@ -172,10 +172,10 @@ namespace Inventory
 
         public override RectangleF GetBounds()
         {
-            // Starts with first = false and passes it by ref so Geo.Union can tell the first child
+            // Starts with any = false and passes it by ref so Geo.Union can tell the first child
             // from the rest; an empty group returns RectangleF.Empty.
-            RectangleF r = RectangleF.Empty; bool first = false;
-            foreach (Shape s in Children) r = Geo.Union(r, s.GetBounds(), ref first);
+            RectangleF r = RectangleF.Empty; bool any = false;
+            foreach (Shape s in Children) r = Geo.Union(r, s.GetBounds(), ref any);
             return r;
         }
 
@@ -260,7 +260,7 @@ namespace Inventory
         [Category("Лист")] [DisplayName("Высота листа, мм")] public float PageHeight { get; set; }
 
         [XmlIgnore] [Category("Лист")] [DisplayName("Формат")]
-        public Inventory.PaperFormat Format
+        public PaperFormat Format
         {
             get
             {
@@ -376,21 +376,21 @@ namespace Inventory
         {
             // Walls are drawn once, at the Z slot of the first visible wall, so all walls share
             // one four-step order instead of interleaving with other shapes of equal Z.
-            bool walls3Pass = false;
+            bool wallsDrawn = false;
             foreach (Shape s in Shapes.Where(IsVisible).OrderBy(x => x.Z))
             {
-                if (s is WallShape && !walls3Pass)
+                if (s is WallShape && !wallsDrawn)
                 {
-                    walls3Pass = true;
+                    wallsDrawn = true;
                     /* все стены за один раз: сначала перегородки, затем остальные (контур, потом заливка) */
-                    var stdWalls = Shapes.Where(IsVisible).OfType<WallShape>().ToList();
-                    foreach (WallShape w in stdWalls.Where(w => w.Material == WallMaterial.Перегородка))
+                    var walls = Shapes.Where(IsVisible).OfType<WallShape>().ToList();
+                    foreach (WallShape w in walls.Where(w => w.Material == WallMaterial.Перегородка))
                         try { w.DrawOutline(g, c); } catch { }
-                    foreach (WallShape w in stdWalls.Where(w => w.Material == WallMaterial.Перегородка))
+                    foreach (WallShape w in walls.Where(w => w.Material == WallMaterial.Перегородка))
                         try { w.DrawFill(g, c); } catch { }
-                    foreach (WallShape w in stdWalls.Where(w => w.Material != WallMaterial.Перегородка))
+                    foreach (WallShape w in walls.Where(w => w.Material != WallMaterial.Перегородка))
                         try { w.DrawOutline(g, c); } catch { }
-                    foreach (WallShape w in stdWalls.Where(w => w.Material != WallMaterial.Перегородка))
+                    foreach (WallShape w in walls.Where(w => w.Material != WallMaterial.Перегородка))
                         try { w.DrawFill(g, c); } catch { }
                 }
                 else if (!(s is WallShape))
@@ -411,7 +411,7 @@ namespace Inventory
         /// </summary>
         static XmlSerializer Ser { get { return ser ?? (ser = new XmlSerializer(typeof(PlanDocument))); } }
 
-        public void Save(string path) { Inventory.Demo.Guard(); using (var fs = System.IO.File.Create(path)) Ser.Serialize(fs, this); }
+        public void Save(string path) { Demo.Guard(); using (var fs = System.IO.File.Create(path)) Ser.Serialize(fs, this); }
         public static PlanDocument Load(string path)
         {
             using (var fs = System.IO.File.OpenRead(path))
