@@ -86,41 +86,41 @@ namespace Inventory
             int start = Array.IndexOf(inside, true);
             int px0 = start % W, py0 = start / W;
             Func<int, int, bool> ins = (x, y) => x >= 0 && y >= 0 && x < W && y < H && inside[y * W + x];
-            var cl = new List<Point>();
-            int cx = px0, cy = py0, ddx = 1, ddy = 0;
+            var contour = new List<Point>();
+            int cx = px0, cy = py0, dirX = 1, dirY = 0;
             // A hard cap on steps so a walk that never returns to its start cannot loop forever.
-            int guard = 0, gmax = (W + H) * 4 * 50;
-            cl.Add(new Point(cx, cy));
+            int guard = 0, guardMax = (W + H) * 4 * 50;
+            contour.Add(new Point(cx, cy));
             do
             {
                 // (lx, ly) is the left normal of the current direction, and the two probes test
                 // the cells diagonally ahead-right and ahead-left.
-                int lx = -ddy, ly = ddx;
-                double oxx = cx + 0.5 * ddx - 0.5 * lx, oyy = cy + 0.5 * ddy - 0.5 * ly;
-                double fwx = cx + 0.5 * ddx + 0.5 * lx, fwy = cy + 0.5 * ddy + 0.5 * ly;
-                bool side = ins((int)Math.Floor(oxx), (int)Math.Floor(oyy));
-                bool fwd = ins((int)Math.Floor(fwx), (int)Math.Floor(fwy));
+                int lx = -dirY, ly = dirX;
+                double aheadRightX = cx + 0.5 * dirX - 0.5 * lx, aheadRightY = cy + 0.5 * dirY - 0.5 * ly;
+                double aheadLeftX = cx + 0.5 * dirX + 0.5 * lx, aheadLeftY = cy + 0.5 * dirY + 0.5 * ly;
+                bool side = ins((int)Math.Floor(aheadRightX), (int)Math.Floor(aheadRightY));
+                bool fwd = ins((int)Math.Floor(aheadLeftX), (int)Math.Floor(aheadLeftY));
                 int nx, ny;
                 // Turning toward the filled side first keeps the walk hugging the region boundary.
-                if (side) { nx = ddy; ny = -ddx; }
-                else if (fwd) { nx = ddx; ny = ddy; } // прямо
-                else { nx = -ddy; ny = ddx; }
-                if (nx != ddx || ny != ddy)
+                if (side) { nx = dirY; ny = -dirX; }
+                else if (fwd) { nx = dirX; ny = dirY; } // прямо
+                else { nx = -dirY; ny = dirX; }
+                if (nx != dirX || ny != dirY)
                 {
                     // смена направления — узел контура
-                    if (cl.Count == 0 || cl[cl.Count - 1] != new Point(cx, cy)) cl.Add(new Point(cx, cy));
+                    if (contour.Count == 0 || contour[contour.Count - 1] != new Point(cx, cy)) contour.Add(new Point(cx, cy));
                 }
-                ddx = nx; ddy = ny;
+                dirX = nx; dirY = ny;
                 // The walk stops only when it returns to the start cell with the start direction;
                 // guard > 0 keeps it from stopping on the first step.
-                if (guard > 0 && cx == px0 && cy == py0 && ddx == 1 && ddy == 0) break;
-                cx += ddx; cy += ddy;
-                if (++guard > gmax) { error = "Слишком сложный контур помещения."; return null; }
+                if (guard > 0 && cx == px0 && cy == py0 && dirX == 1 && dirY == 0) break;
+                cx += dirX; cy += dirY;
+                if (++guard > guardMax) { error = "Слишком сложный контур помещения."; return null; }
             } while (true);
-            if (cl.Count > 1 && cl[0] == cl[cl.Count - 1]) cl.RemoveAt(cl.Count - 1);
-            if (cl.Count > 20000) { error = "Слишком сложный контур помещения."; return null; }
+            if (contour.Count > 1 && contour[0] == contour[contour.Count - 1]) contour.RemoveAt(contour.Count - 1);
+            if (contour.Count > 20000) { error = "Слишком сложный контур помещения."; return null; }
             // → мм
-            var pts = cl.Select(p => new PointF(wb.X + p.X / res, wb.Y + p.Y / res)).ToList();
+            var pts = contour.Select(p => new PointF(wb.X + p.X / res, wb.Y + p.Y / res)).ToList();
             // Tolerances scale with 1/res, so in millimetres they stay about 1.2 and 3 pixels at
             // any zoom.
             pts = Simplify(pts, 1.2f / res);
@@ -137,16 +137,16 @@ namespace Inventory
             // контур делится на две части по точке, самой дальней от первой
             int a = 0; float bestD = 0;
             for (int i = 1; i < pts.Count; i++) { float d = Geo.Dist(pts[0], pts[i]); if (d > bestD) { bestD = d; a = i; } }
-            // The closed contour is split into two open chains at point a. Each chain runs DP,
+            // The closed contour is split into two open chains at point a. Each chain runs DouglasPeucker,
             // then its duplicated end point is dropped before the two are joined.
-            var closed = DP(pts.GetRange(0, a + 1), tol);
-            var open = DP(pts.GetRange(a, pts.Count - a).Concat(new[] { pts[0] }).ToList(), tol);
-            closed.RemoveAt(closed.Count - 1); open.RemoveAt(open.Count - 1);
-            closed.AddRange(open);
-            return closed;
+            var first = DouglasPeucker(pts.GetRange(0, a + 1), tol);
+            var second = DouglasPeucker(pts.GetRange(a, pts.Count - a).Concat(new[] { pts[0] }).ToList(), tol);
+            first.RemoveAt(first.Count - 1); second.RemoveAt(second.Count - 1);
+            first.AddRange(second);
+            return first;
         }
 
-        static List<PointF> DP(List<PointF> p, float tol)
+        static List<PointF> DouglasPeucker(List<PointF> p, float tol)
         {
             if (p.Count < 3) return new List<PointF>(p);
             var keep = new bool[p.Count];
