@@ -36,9 +36,9 @@ namespace Inventory
         {
             int d = PlanDocument.Current != null
                     ? Math.Max(0, Math.Min(3, PlanDocument.Current.AreaDigits)) : 1;
-            return v.ToString("F" + d, System.Globalization.CultureInfo.GetCultureInfo("ru-RU"));
+            return v.ToString("F" + d, CultureInfo.GetCultureInfo("ru-RU"));
         }
-        public static string M(float v) { return v.ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")); }
+        public static string M(float v) { return v.ToString("0.00", CultureInfo.GetCultureInfo("ru-RU")); }
         public static float K { get { return PlanDocument.Current != null ? PlanDocument.Current.Scale / 1000f : 0.1f; } } // мм листа → м (1:100)
     }
 
@@ -126,7 +126,7 @@ namespace Inventory
         protected List<PointF> LenPoints()
         {
             List<PointF> r = new List<PointF>(Points);
-            if ((IsClosed) && (r.Count > 2)) { r.Add(r[0]); }
+            if (IsClosed && r.Count > 2) { r.Add(r[0]); }
             return r;
         }
         public override RectangleF GetBounds() { return Geo.Bounds(Points); }

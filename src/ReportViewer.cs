@@ -41,7 +41,7 @@ namespace Inventory
             var ts = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Renderer = new FlatRenderer(), ImageScalingSize = new Size(24, 24), Padding = new Padding(4) };
             Func<string, string, EventHandler, ToolStripButton> B = delegate(string t, string ic, EventHandler h)
             {
-                var bt = new ToolStripButton(t, (Image)Icons.Get(ic, 24), h) { DisplayStyle = ToolStripItemDisplayStyle.ImageAndText };
+                var bt = new ToolStripButton(t, Icons.Get(ic, 24), h) { DisplayStyle = ToolStripItemDisplayStyle.ImageAndText };
                 ts.Items.Add(bt); return bt;
             };
             B("Купить полную версию", "buy", delegate { Demo.OpenBuyPage(); });
@@ -142,7 +142,7 @@ namespace Inventory
             {
                 Left = x, Top = 140, Width = 250, Height = 150, ForeColor = Color.DimGray,
                 Text = "Пользовательский шаблон — это HTML-файл с полями:\n" +
-                       "{{ADDRESS}} {{CITY}} {{STREET}} {{HOUSE}} {{LITERA}} {{OBJECT}} {{PURPOSE}} {{INV}} {{CAD}} {{ORG}} {{EXECUTOR}} {{DATE}} {{YEAR}} {{FLOORS}} {{WALLS}} {{AREA_ALL}} {{AREA_TOTAL}} {{AREA_LIVING}} {{AREA_AUX}} {{AREA_SUMMER}} {{APARTMENTS}} {{EXPLICATION}} {{ROOMS}} {{PLAN_IMAGE}} {{COORDS}} {{WELLS}}".Replace(" ", "  ")
+                       Reports.Tokens.Replace(" ", "  ")
             });
             mk("Закрыть", 298, delegate { Close(); });
             // The first template is preselected so "Сформировать отчёт" works without a click.
@@ -168,8 +168,7 @@ namespace Inventory
             // The item must start with the "Пользовательский: " prefix added in Fill. The name is
             // then matched again with ".htm*", so the first of "x.htm" and "x.html" is picked.
             string name = item.Substring("Пользовательский: ".Length);
-            string f = Directory.GetFiles(Reports.TemplateDir, name + ".htm*").FirstOrDefault();
-            return f;
+            return Directory.GetFiles(Reports.TemplateDir, name + ".htm*").FirstOrDefault();
         }
 
         private void Make()

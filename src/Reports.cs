@@ -20,7 +20,7 @@ namespace Inventory
         /// Numbers formatted with this culture use a comma as the decimal separator, e.g. 12.5 is
         /// printed as "12,5".
         /// </summary>
-        static readonly System.Globalization.CultureInfo Ru = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
+        static readonly CultureInfo Ru = CultureInfo.GetCultureInfo("ru-RU");
         const string Css = @"<style>
 body{font-family:'Times New Roman',serif;font-size:11pt;margin:18px;color:#000}
 h1{font-size:14pt;text-align:center;margin:6px 0 10px}
@@ -513,7 +513,7 @@ img.plan{max-width:100%;border:1px solid #888}
             // The replacements run one after another over the growing text. If an earlier inserted
             // value contains a later token literally, that token is replaced as well. Document
             // fields are HTML-encoded, while the table tokens insert ready-made HTML.
-            string rep = tpl
+            return tpl
                 .Replace("{{ADDRESS}}", H(d.FullAddress())).Replace("{{CITY}}", H(d.City)).Replace("{{STREET}}", H(d.Street))
                 .Replace("{{HOUSE}}", H(d.House)).Replace("{{LITERA}}", H(d.Litera)).Replace("{{OBJECT}}", H(d.ObjectName))
                 .Replace("{{PURPOSE}}", H(d.Purpose)).Replace("{{INV}}", H(d.InventoryNumber)).Replace("{{CAD}}", H(d.CadastralNumber))
@@ -524,7 +524,6 @@ img.plan{max-width:100%;border:1px solid #888}
                 .Replace("{{EXPLICATION}}", ExplicationTable(d)).Replace("{{ROOMS}}", RoomsTable(d))
                 .Replace("{{PLAN_IMAGE}}", string.IsNullOrEmpty(planImage) ? "" : "<img src=\"" + H(planImage) + "\">")
                 .Replace("{{COORDS}}", CoordsTable(d)).Replace("{{WELLS}}", WellsTable(d));
-            return rep;
         }
     }
 }

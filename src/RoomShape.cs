@@ -212,8 +212,8 @@ namespace Inventory
             using (StringFormat fm = new StringFormat { Alignment = StringAlignment.Center })
             {
                 // черта между верхней и нижней строкой метки
-                float w = Math.Max(Fonts.Measure(top, "Arial", LabelHeight, false, 0f).Width,
-                                   Fonts.Measure(bot, "Arial", LabelHeight, false, 0f).Width);
+                float w = Math.Max(Fonts.Measure(top, "Arial", LabelHeight).Width,
+                                   Fonts.Measure(bot, "Arial", LabelHeight).Width);
                 if (!string.IsNullOrEmpty(bot))
                 {
                     if (!string.IsNullOrEmpty(top))
@@ -239,7 +239,7 @@ namespace Inventory
             for (int i = 0; i < Points.Count; i++)
             {
                 PointF p1 = Points[i], p2 = Points[(i + 1) % Points.Count];
-                signed += p1.X * (float)p2.Y - p2.X * (float)p1.Y;
+                signed += p1.X * p2.Y - p2.X * p1.Y;
             }
             float h = LabelHeight * 0.72f;
             Font f = Fonts.Get("Arial", h, false);
@@ -251,7 +251,7 @@ namespace Inventory
                     PointF a = Points[i], e = Points[(i + 1) % Points.Count];
                     float len = Geo.Dist(a, e);
                     string t = Fmt.M(len * Fmt.K);
-                    if (len < Fonts.Measure(t, "Arial", h, false, 0f).Width * 1.1f) { continue; }
+                    if (len < Fonts.Measure(t, "Arial", h).Width * 1.1f) { continue; }
                     float dx = (e.X - a.X) / len, dy = (e.Y - a.Y) / len;
                     float nx = signed > 0 ? -dy : dy, ny = signed > 0 ? dx : -dx;
                     PointF m = new PointF((a.X + e.X) / 2 + nx * h * 0.95f, (a.Y + e.Y) / 2 + ny * h * 0.95f);

@@ -46,7 +46,7 @@ public class RoomsForm : Form {
         };
         BuildColumns();
         var right = new Panel { Dock = DockStyle.Fill };
-        var search_bar = new FlowLayoutPanel {
+        var searchBar = new FlowLayoutPanel {
             Dock = DockStyle.Bottom, Height = 34, Padding = new Padding(0, 4, 0, 0)
         };
         search = new TextBox { Width = 160 };
@@ -55,11 +55,11 @@ public class RoomsForm : Form {
         var bPrev = new Button { Text = "Предыдущее", AutoSize = true };
         var bAll = new Button { Text = "Подсветить все", AutoSize = true };
         var bRenum = new Button { Text = "Перенумеровать", AutoSize = true };
-        search_bar.Controls.AddRange(new Control[] {
+        searchBar.Controls.AddRange(new Control[] {
             new Label { Text = "Найти:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) },
             search, bNext, bPrev, bAll, matchCase, bRenum });
         right.Controls.Add(grid);
-        right.Controls.Add(search_bar);
+        right.Controls.Add(searchBar);
         split.Panel2.Controls.Add(right);
         var bottom = new Panel { Dock = DockStyle.Bottom, Height = 46 };
         var bReport = new Button { Text = "Отчёт...", Left = 8, Top = 10, Width = 90 };
@@ -215,7 +215,7 @@ public class RoomsForm : Form {
         // Row selection changes while the grid refills; those must not clear the canvas selection.
         if (filling) return;
         var shapes = grid.SelectedRows.Cast<DataGridViewRow>().Where(x => x.Index < shown.Count)
-                         .Select(x => (Shape)shown[x.Index]).ToList();
+                         .Select(x => shown[x.Index]).ToList();
         canvas.Selection.Clear();
         canvas.Selection.AddRange(shapes);
         canvas.Invalidate();

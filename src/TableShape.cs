@@ -122,7 +122,7 @@ namespace Inventory
                     {
                         // The measured height centres the text vertically, since TextShape places
                         // text from its top Y.
-                        float th = Fonts.Measure(s, "Arial", h, i == 0, 0).Height;
+                        float th = Fonts.Measure(s, "Arial", h, i == 0).Height;
                         res.Add(new TextShape { Text = s, X = x + w / 2, Y = y + (RowHeight - th) / 2, Height = h, Bold = i == 0, Align = TextAlign.По_центру, Color = Color, Layer = Layer });
                     }
                     x += w;
