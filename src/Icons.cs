@@ -580,7 +580,7 @@ namespace Inventory
                 }
                 #endregion
 
-                #region Объекты и шаг 4
+                #region Объекты
                 case "group":
                 {
                     using (Pen p = new Pen(Bl, 1.2f) { DashPattern = new float[] { 2f, 1.5f } }) { g.DrawRectangle(p, 3, 3, 26, 26); }
@@ -749,7 +749,7 @@ namespace Inventory
                 }
                 #endregion
 
-                #region Помощь и шаг 5
+                #region Помощь и БТИ
                 case "help":
                 {
                     using (SolidBrush bg = new SolidBrush(Bl)) { g.FillEllipse(bg, 3, 3, 26, 26); }
