@@ -516,24 +516,24 @@ namespace Inventory {
 
             // проёмы и окна
             TreeNode apertures = node(root, "ПРОЁМЫ", "door", null, true);
-            TreeNode dd = node(apertures, "Двери", "door", null, false);
+            TreeNode doors = node(apertures, "Двери", "door", null, false);
             foreach (float tv in new[] { 0.6f, 0.7f, 0.8f, 0.9f, 1.0f }) {
                 float t = tv;
-                node(dd, "Дверь " + t.ToString("0.0") + " м", "door", () => { canvas.DoorWidthM = t; canvas.DoorDouble = false; canvas.DoorOpening = false; canvas.SetTool(ToolKind.Door); }, false);
+                node(doors, "Дверь " + t.ToString("0.0") + " м", "door", () => { canvas.DoorWidthM = t; canvas.DoorDouble = false; canvas.DoorOpening = false; canvas.SetTool(ToolKind.Door); }, false);
             }
             foreach (float tv in new[] { 1.2f, 1.5f }) {
                 float t = tv;
-                node(dd, "Двупольная " + t.ToString("0.0") + " м", "door", () => { canvas.DoorWidthM = t; canvas.DoorDouble = true; canvas.DoorOpening = false; canvas.SetTool(ToolKind.Door); }, false);
+                node(doors, "Двупольная " + t.ToString("0.0") + " м", "door", () => { canvas.DoorWidthM = t; canvas.DoorDouble = true; canvas.DoorOpening = false; canvas.SetTool(ToolKind.Door); }, false);
             }
-            TreeNode oo = node(apertures, "Проёмы (ниши)", "opening", null, false);
+            TreeNode niches = node(apertures, "Проёмы (ниши)", "opening", null, false);
             foreach (float tv in new[] { 0.8f, 1.0f, 1.5f, 2.0f }) {
                 float t = tv;
-                node(oo, "Проём " + t.ToString("0.0") + " м", "opening", () => { canvas.DoorWidthM = t; canvas.DoorOpening = true; canvas.DoorDouble = false; canvas.SetTool(ToolKind.Door); }, false);
+                node(niches, "Проём " + t.ToString("0.0") + " м", "opening", () => { canvas.DoorWidthM = t; canvas.DoorOpening = true; canvas.DoorDouble = false; canvas.SetTool(ToolKind.Door); }, false);
             }
-            TreeNode ww = node(apertures, "Окна", "window", null, false);
+            TreeNode windows = node(apertures, "Окна", "window", null, false);
             foreach (float tv in new[] { 0.6f, 0.9f, 1.2f, 1.5f, 1.8f, 2.1f }) {
                 float t = tv;
-                node(ww, "Окно " + t.ToString("0.0") + " м", "window", () => { canvas.WindowLenM = t; canvas.SetTool(ToolKind.Window); }, false);
+                node(windows, "Окно " + t.ToString("0.0") + " м", "window", () => { canvas.WindowLenM = t; canvas.SetTool(ToolKind.Window); }, false);
             }
 
             // инженерные сети
@@ -858,7 +858,7 @@ namespace Inventory {
         // -------------------------------------------------- документ
         void UpdateTitle() {
             string name = filePath == null ? "Новый чертёж" : Path.GetFileName(filePath);
-            Text = "Инвентаризация (демо-версия) - [" + name + (canvas.Modified ? " *" : "") + "]";
+            Text = AppTitle + " - [" + name + (canvas.Modified ? " *" : "") + "]";
             docTab.Text = "📄  " + name + (canvas.Modified ? " *" : "") + "      Масштаб 1:" + canvas.Doc.Scale + "   Лист " + canvas.Doc.PageWidth + "×" +
                           canvas.Doc.PageHeight + " мм   " + canvas.Doc.FullAddress();
             stFile.Text = name;

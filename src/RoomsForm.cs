@@ -151,13 +151,13 @@ public class RoomsForm : Form {
         var sel = tree.SelectedNode;
         var rooms = AllRooms.ToList();
         if (sel != null) {
-            var r1 = sel.Tag as RoomShape;
-            var fa = sel.Tag as string[];
+            var room = sel.Tag as RoomShape;
+            var floorApt = sel.Tag as string[];
             // A room node shows that room only. A floor node has a null apartment and shows the
             // whole floor. Any other tag, such as "all" on the root, keeps every room.
-            if (r1 != null) rooms = new List<RoomShape> { r1 };
-            else if (fa != null) rooms = rooms.Where(x => (x.Floor ?? "") == fa[0]
-                && (fa[1] == null || (x.Apartment ?? "") == fa[1])).ToList();
+            if (room != null) rooms = new List<RoomShape> { room };
+            else if (floorApt != null) rooms = rooms.Where(x => (x.Floor ?? "") == floorApt[0]
+                && (floorApt[1] == null || (x.Apartment ?? "") == floorApt[1])).ToList();
         }
         // Sorting here, and not in the tree, fixes the row order that CellChanged, Find and
         // Renumber rely on through shown.
