@@ -224,10 +224,10 @@ namespace Inventory
         public override void ExportDxf(DxfWriter w)
         {
             float t = WallThickness / 2;
-            float vs = Flip ? -1 : 1, mm = Mirror ? -1 : 1;
+            float flipSign = Flip ? -1 : 1, mirrorSign = Mirror ? -1 : 1;
             // Local to world: Mirror and Flip are applied as sign flips before rotating around the
             // centre, mirroring the order used in Draw.
-            Func<float, float, PointF> P = (lx, ly) => Geo.Rot(new PointF(X + lx * mm, Y + ly * vs), C, Angle);
+            Func<float, float, PointF> P = (lx, ly) => Geo.Rot(new PointF(X + lx * mirrorSign, Y + ly * flipSign), C, Angle);
             // Only the single-leaf form is exported: one leaf and one swing, whatever Double or
             // OpeningOnly are set to.
             w.Line(P(-Width / 2, -t), P(-Width / 2, -t - Width), Layer, Color);
